@@ -55,6 +55,142 @@ namespace ws {
           }, assigner);
     }
   }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+  public sealed partial class ClientUpdateReq : pb::GeneratedMessage<ClientUpdateReq, ClientUpdateReq.Builder> {
+    protected override pb::FieldAccess.FieldAccessorTable<ClientUpdateReq, ClientUpdateReq.Builder> InternalFieldAccessors {
+      get { return global::ws.ClientUpdate.internal__static_ws_ClientUpdateReq__FieldAccessorTable; }
+    }
+
+    private string clientId_ = "";
+    public string ClientId {
+      get { return clientId_; }
+    }
+
+    private int clientVerCode_;
+    public int ClientVerCode {
+      get { return clientVerCode_; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    public sealed partial class Builder : pb::GeneratedBuilder<ClientUpdateReq, Builder> {
+      private ClientUpdateReq result = new ClientUpdateReq();
+
+      protected override ClientUpdateReq MessageBeingBuilt {
+        get { return result; }
+      }
+
+      public Builder SetClientId(string value) {
+        result.clientId_ = value;
+        return this;
+      }
+
+      public Builder SetClientVerCode(int value) {
+        result.clientVerCode_ = value;
+        return this;
+      }
+    }
+  }
+
+  [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+  public sealed partial class ClientUpdateReturn : pb::GeneratedMessage<ClientUpdateReturn, ClientUpdateReturn.Builder> {
+    protected override pb::FieldAccess.FieldAccessorTable<ClientUpdateReturn, ClientUpdateReturn.Builder> InternalFieldAccessors {
+      get { return global::ws.ClientUpdate.internal__static_ws_ClientUpdateReturn__FieldAccessorTable; }
+    }
+
+    public static ClientUpdateReturn ParseFrom(byte[] data) {
+      return new Builder().MergeFrom(data).Build();
+    }
+
+    private bool result_;
+    public bool Result {
+      get { return result_; }
+    }
+
+    private string errorMessage_ = "";
+    public string ErrorMessage {
+      get { return errorMessage_; }
+    }
+
+    private int newVerCode_;
+    public int NewVerCode {
+      get { return newVerCode_; }
+    }
+
+    private string newVersion_ = "";
+    public string NewVersion {
+      get { return newVersion_; }
+    }
+
+    private string downloadUrl_ = "";
+    public string DownloadUrl {
+      get { return downloadUrl_; }
+    }
+
+    private bool forceUpdate_;
+    public bool ForceUpdate {
+      get { return forceUpdate_; }
+    }
+
+    private string newVersionDesc_ = "";
+    public string NewVersionDesc {
+      get { return newVersionDesc_; }
+    }
+
+    private bool promptUpdate_;
+    public bool PromptUpdate {
+      get { return promptUpdate_; }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+    public sealed partial class Builder : pb::GeneratedBuilder<ClientUpdateReturn, Builder> {
+      private ClientUpdateReturn result = new ClientUpdateReturn();
+
+      protected override ClientUpdateReturn MessageBeingBuilt {
+        get { return result; }
+      }
+
+      public Builder SetResult(bool value) {
+        result.result_ = value;
+        return this;
+      }
+
+      public Builder SetErrorMessage(string value) {
+        result.errorMessage_ = value;
+        return this;
+      }
+
+      public Builder SetNewVerCode(int value) {
+        result.newVerCode_ = value;
+        return this;
+      }
+
+      public Builder SetNewVersion(string value) {
+        result.newVersion_ = value;
+        return this;
+      }
+
+      public Builder SetDownloadUrl(string value) {
+        result.downloadUrl_ = value;
+        return this;
+      }
+
+      public Builder SetForceUpdate(bool value) {
+        result.forceUpdate_ = value;
+        return this;
+      }
+
+      public Builder SetNewVersionDesc(string value) {
+        result.newVersionDesc_ = value;
+        return this;
+      }
+
+      public Builder SetPromptUpdate(bool value) {
+        result.promptUpdate_ = value;
+        return this;
+      }
+    }
+  }
 }
 
 #endregion Designer generated code

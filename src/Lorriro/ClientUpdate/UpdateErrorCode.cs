@@ -1,0 +1,12 @@
+namespace Lorriro.ClientUpdate
+{
+    public enum UpdateErrorCode
+    {
+        Succeed,
+        ErrUnknown,
+        ErrDownloadFailed,
+        ErrInstallFailed,
+        ErrPreScriptFailed,
+        ErrReplaceFailed
+    }
+}
