@@ -1,11 +1,11 @@
 using System;
 using System.CodeDom.Compiler;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using Microsoft.CSharp;
 using Microsoft.Win32;
 using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Lorriro.ClientUpdate.Tests
 {
@@ -31,6 +31,15 @@ namespace Lorriro.ClientUpdate.Tests
             var options = new CompilerParameters { GenerateExecutable = true, OutputAssembly = path };
             var results = new CSharpCodeProvider().CompileAssemblyFromSource(options, source);
             Assert.False(results.Errors.HasErrors);
+        }
+
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
         }
 
         public static RegistryKey OpenSettings(string name)

@@ -143,7 +143,7 @@ namespace Lorriro.ClientUpdate.Internal
                 return UpdateErrorCode.ErrInstallFailed;
             }
 
-            var mayRootPath = Path.Combine(_appDataLocation, "Applications\\" + _mainAppExeFileName);
+            var mayRootPath = Path.Combine(_appDataLocation, "Applications", _mainAppExeFileName);
             if (!File.Exists(mayRootPath))
             {
                 // Invalid Installed Package
@@ -273,7 +273,7 @@ namespace Lorriro.ClientUpdate.Internal
 
                 foreach (var fileInfo in fileList)
                 {
-                    var mayTargetPath = fileInfo.FullName.Replace(_appDataLocation + "\\Applications", _progInstallLocation);
+                    var mayTargetPath = fileInfo.FullName.Replace(Path.Combine(_appDataLocation, "Applications"), _progInstallLocation);
                     if (!SwitchFile(fileInfo.FullName, mayTargetPath))
                     {
                         retCode = UpdateErrorCode.ErrReplaceFailed;
