@@ -61,8 +61,13 @@ namespace Google.ProtocolBuffers.FieldAccess
             while ((tag = input.ReadTag()) != 0)
             {
                 var field = _fields.Find(f => f.Proto.Number == WireFormat.GetTagFieldNumber(tag));
+                if (field == null)
+                {
+                    input.SkipLastField();
+                    continue;
+                }
                 object value;
-                switch (field == null ? FieldDescriptorProto.Types.Type.Group : field.Proto.Type)
+                switch (field.Proto.Type)
                 {
                     case FieldDescriptorProto.Types.Type.String:
                         value = input.ReadString();
