@@ -42,9 +42,9 @@ namespace Lorriro.ClientUpdate.Tests
             return port;
         }
 
-        public static RegistryKey OpenSettings(string name)
+        public static RegistryKey OpenSettings(string name, bool writable = false)
         {
-            return Registry.CurrentUser.OpenSubKey(@"Software\LANBETEC\" + name + @"\Settings");
+            return Registry.CurrentUser.OpenSubKey(@"Software\LANBETEC\" + name + @"\Settings", writable);
         }
     }
 }

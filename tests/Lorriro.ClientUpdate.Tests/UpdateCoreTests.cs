@@ -37,7 +37,7 @@ namespace Lorriro.ClientUpdate.Tests
             Assert.True(CreateCore().SetMainApplicationRecentRunTime(time));
             Assert.Equal(time, CreateCore().GetMainApplicationRecentRunTime());
 
-            using (var settings = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\LANBETEC\" + _name + @"\Settings"))
+            using (var settings = OpenSettings(_name, true))
             {
                 settings.SetValue("RecentStartupTime", "not a time");
             }
