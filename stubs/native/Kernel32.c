@@ -1,6 +1,7 @@
-/* Stand-in for Windows' Kernel32.dll: MoveFileEx, the only function of it that the library calls,
+/* Stand-in for Windows' Kernel32.dll: MoveFileExW, the only function of it that the library calls,
    with rename semantics as Windows documents them. */
 #include <errno.h>
+#include <iconv.h>
 #include <stdio.h>
 #include <sys/stat.h>
 #include <unistd.h>
@@ -9,7 +10,7 @@
 #define MOVEFILE_COPY_ALLOWED 0x2
 #define MOVEFILE_DELAY_UNTIL_REBOOT 0x4
 
-int MoveFileEx(const char *existingFileName, const char *newFileName, unsigned flags)
+static int MoveFileEx(const char *existingFileName, const char *newFileName, unsigned flags)
 {
     struct stat st;
     FILE *in, *out;
@@ -37,4 +38,31 @@ int MoveFileEx(const char *existingFileName, const char *newFileName, unsigned f
     fclose(in);
     ok &= fclose(out) == 0;
     return ok && unlink(existingFileName) == 0;
+}
+
+/* The library passes its paths as UTF-16; the file system here takes UTF-8. */
+static const char *ToUtf8(const unsigned short *path, char *buffer, size_t size)
+{
+    char *in = (char *)path, *out = buffer;
+    size_t inLeft = 0, outLeft = size - 1;
+    iconv_t cd;
+
+    if (path == NULL)
+        return NULL;
+    while (path[inLeft])
+        inLeft++;
+    inLeft *= 2;
+    cd = iconv_open("UTF-8", "UTF-16LE");
+    iconv(cd, &in, &inLeft, &out, &outLeft);
+    iconv_close(cd);
+    *out = 0;
+    return buffer;
+}
+
+int MoveFileExW(const unsigned short *existingFileName, const unsigned short *newFileName, unsigned flags)
+{
+    char existing[4096], target[4096];
+
+    return MoveFileEx(ToUtf8(existingFileName, existing, sizeof existing),
+                      ToUtf8(newFileName, target, sizeof target), flags);
 }

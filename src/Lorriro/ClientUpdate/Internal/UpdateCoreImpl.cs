@@ -98,8 +98,10 @@ namespace Lorriro.ClientUpdate.Internal
 
             var doc = new XmlDocument();
             var type = typeof(IUpdateCore);
-            var stream = type.Assembly.GetManifestResourceStream(@"Lorriro.ClientUpdate.http_config.xml");
-            doc.Load(stream);
+            using (var stream = type.Assembly.GetManifestResourceStream(@"Lorriro.ClientUpdate.http_config.xml"))
+            {
+                doc.Load(stream);
+            }
             Lorriro.Http.Configurator.Config(doc);
 
             var manager = Lorriro.Http.Configurator.GetManager();
@@ -193,8 +195,10 @@ namespace Lorriro.ClientUpdate.Internal
             {
                 var doc = new XmlDocument();
                 var type = typeof(IUpdateCore);
-                var stream = type.Assembly.GetManifestResourceStream(@"Lorriro.ClientUpdate.http_config.xml");
-                doc.Load(stream);
+                using (var stream = type.Assembly.GetManifestResourceStream(@"Lorriro.ClientUpdate.http_config.xml"))
+                {
+                    doc.Load(stream);
+                }
                 Lorriro.Http.Configurator.Config(doc);
 
                 var manager = Lorriro.Http.Configurator.GetManager();
@@ -244,7 +248,10 @@ namespace Lorriro.ClientUpdate.Internal
             {
                 try
                 {
-                    NativeMethods.ExecuteVBScript(preUpdateScript);
+                    if (!NativeMethods.ExecuteVBScript(preUpdateScript))
+                    {
+                        retCode = UpdateErrorCode.ErrPreScriptFailed;
+                    }
                     File.Delete(preUpdateScript);
                 }
                 catch (System.Exception)
