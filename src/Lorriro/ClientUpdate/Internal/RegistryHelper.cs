@@ -32,16 +32,14 @@ namespace Lorriro.ClientUpdate.Internal
 
         public static RegistryKey RegOpenSubKey(RegistryKey root, string path)
         {
-            RegistryKey retKey = null;
             try
             {
-                retKey = root.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
+                return root.OpenSubKey(path, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
             }
             catch (Exception)
             {
                 return null;
             }
-            return retKey;
         }
 
         public static void RegSetValue(RegistryKey registryKey, string name, object value)

@@ -97,8 +97,7 @@ namespace Lorriro.ClientUpdate.Internal
             }
 
             var doc = new XmlDocument();
-            var type = typeof(IUpdateCore);
-            using (var stream = type.Assembly.GetManifestResourceStream(@"Lorriro.ClientUpdate.http_config.xml"))
+            using (var stream = typeof(IUpdateCore).Assembly.GetManifestResourceStream(@"Lorriro.ClientUpdate.http_config.xml"))
             {
                 doc.Load(stream);
             }
@@ -115,11 +114,9 @@ namespace Lorriro.ClientUpdate.Internal
             }
 
             var installArgs = "/sp- /verysilent /norestart";
-			Process process;
-            int exitCode;
             try
             {
-                process = new Process();
+                var process = new Process();
                 process.StartInfo = new ProcessStartInfo(localFileToWrite);
                 process.StartInfo.Arguments = installArgs;
                 process.StartInfo.WorkingDirectory = _appDataLocation;
@@ -128,7 +125,7 @@ namespace Lorriro.ClientUpdate.Internal
                 process.StartInfo.RedirectStandardOutput = false;
                 process.Start();
                 process.WaitForExit();
-                exitCode = process.ExitCode;
+                var exitCode = process.ExitCode;
                 process.Close();
 
                 if (exitCode != 0)
@@ -169,8 +166,7 @@ namespace Lorriro.ClientUpdate.Internal
                 startInfo.Arguments = "bymain";
             }
             startInfo.WorkingDirectory = _progInstallLocation;
-            Process process = Process.Start(startInfo);
-            return process;
+            return Process.Start(startInfo);
         }
 
         public bool IsMainApplicationRunning()
@@ -194,8 +190,7 @@ namespace Lorriro.ClientUpdate.Internal
             try
             {
                 var doc = new XmlDocument();
-                var type = typeof(IUpdateCore);
-                using (var stream = type.Assembly.GetManifestResourceStream(@"Lorriro.ClientUpdate.http_config.xml"))
+                using (var stream = typeof(IUpdateCore).Assembly.GetManifestResourceStream(@"Lorriro.ClientUpdate.http_config.xml"))
                 {
                     doc.Load(stream);
                 }
