@@ -142,8 +142,8 @@ namespace Lorriro.ClientUpdate.Internal
                 return UpdateErrorCode.ErrInstallFailed;
             }
 
-            var mayRootPath = Path.Combine(_appDataLocation, "Applications", _mainAppExeFileName);
-            if (!File.Exists(mayRootPath))
+            var installedMainExePath = Path.Combine(_appDataLocation, "Applications", _mainAppExeFileName);
+            if (!File.Exists(installedMainExePath))
             {
                 // Invalid Installed Package
                 return UpdateErrorCode.ErrInstallFailed;
@@ -151,7 +151,7 @@ namespace Lorriro.ClientUpdate.Internal
             var updatePackage = new ReadiedUpdatePackageImpl(_availablePackage.VersionCode,
                                                              _availablePackage.VersionName,
                                                              _availablePackage.Description,
-                                                             mayRootPath,
+                                                             installedMainExePath,
                                                              _availablePackage.IsPrompt);
 
             return ProcessReadiedUpdatePackageInternal(updatePackage);
